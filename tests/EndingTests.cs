@@ -7,11 +7,9 @@ namespace TrayProcessSniper.Tests {
     // Ending blacklisted programs, through SniperContext as the program joins it, and Native's own
     // branches.
     public class EndingTests {
-        static string UniqueName() { return "snipe" + Guid.NewGuid().ToString("N").Substring(0, 8); }
-
         [Fact]
         public void AProgramOnTheBlacklistIsEndedWithItsChildAndRecorded() {
-            var name = UniqueName();
+            var name = Sniper.UniqueName();
             using (var sniper = new Sniper()) {
                 File.WriteAllText(sniper.FilePath("blacklist.txt"), "# test\r\n" + name + ".exe\r\n");
                 var target = sniper.Run(name);
@@ -35,7 +33,7 @@ namespace TrayProcessSniper.Tests {
 
         [Fact]
         public void APathRuleEndsTheCopyInItsFolderOnly() {
-            var name = UniqueName();
+            var name = Sniper.UniqueName();
             using (var sniper = new Sniper()) {
                 File.WriteAllText(sniper.FilePath("blacklist.txt"), Sniper.WindowsPath(sniper.FilePath("a/" + name)) + "\r\n");
                 var blocked = sniper.Run(name, "a");

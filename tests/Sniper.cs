@@ -24,12 +24,31 @@ namespace TrayProcessSniper.Tests {
             return folder;
         }
 
+        // A program name of the test's own, which no process of the machine's has.
+        public static string UniqueName() { return "snipe" + Guid.NewGuid().ToString("N").Substring(0, 8); }
+
         public string FilePath(string name) { return Path.Combine(Folder, name); }
 
         public Sniper Start() {
             WorkingFolder.Setup(Options.Parse(new[] { "--working-folder-path", Folder }).WorkingFolderPath);
             Context = new SniperContext();
             return this;
+        }
+
+        // Entries in the history file, as the program leaves them.
+        public void Record(string status, params string[] names) {
+            WorkingFolder.Setup(Folder);
+            var history = new History(FilePath("history.json"));
+            history.Load();
+            foreach (var name in names) history.Add(name, @"\bin\" + name, name, status);
+            Assert.Null(history.Save());
+        }
+
+        public static IEnumerable<T> Controls<T>(Control parent) {
+            foreach (Control control in parent.Controls) {
+                if (control is T) yield return (T)(object)control;
+                foreach (var inner in Controls<T>(control)) yield return inner;
+            }
         }
 
         public static T Field<T>(object owner, string name) {
