@@ -44,7 +44,7 @@ typedef struct {
    with their start times, and go on naming that parent while they run. */
 #define KEPT 1024
 static struct { int pid, ppid; unsigned long long start; } kept[KEPT];
-static int kept_next;
+static int kept_next, kept_used;
 static pthread_mutex_t kept_lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* Reads /proc/PID/stat; 0 when the process isn't running, a zombie counting as gone. */
@@ -66,7 +66,7 @@ static int read_stat(int pid, proc_stat *s) {
     memcpy(s->comm, open + 1, len);
     s->comm[len] = 0;
     pthread_mutex_lock(&kept_lock);
-    for (int i = 0; i < KEPT; i++) if (kept[i].pid == pid && kept[i].start == s->start) s->ppid = kept[i].ppid;
+    for (int i = 0; i < kept_used; i++) if (kept[i].pid == pid && kept[i].start == s->start) s->ppid = kept[i].ppid;
     pthread_mutex_unlock(&kept_lock);
     return 1;
 }
@@ -194,6 +194,7 @@ int TerminateProcess(handle *h, uint32_t exit_code) {
         kept[kept_next].ppid = h->pid;
         kept[kept_next].start = s.start;
         kept_next = (kept_next + 1) % KEPT;
+        if (kept_used < KEPT) kept_used++;
         pthread_mutex_unlock(&kept_lock);
     }
     if (dir) closedir(dir);
