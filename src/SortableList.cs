@@ -233,8 +233,9 @@ namespace TrayProcessSniper {
             int width = Measure(View.Columns[column].Text, View.Font) + spare;
             // Data cells are measured in the font they are shown in
             var font = data[column] ? App.DataFont : View.Font;
+            // A row may have fewer cells than there are columns.
             foreach (ListViewItem item in View.Items)
-                width = Math.Max(width, Measure(item.SubItems[column].Text, font) + spare);
+                if (column < item.SubItems.Count) width = Math.Max(width, Measure(item.SubItems[column].Text, font) + spare);
             return width;
         }
 
@@ -260,8 +261,9 @@ namespace TrayProcessSniper {
                 this.numeric = numeric;
             }
             public int Compare(object a, object b) {
-                string left = ((ListViewItem)a).SubItems[column].Text;
-                string right = ((ListViewItem)b).SubItems[column].Text;
+                // A row that lacks the column sorts as if its cell were empty.
+                string left = column < ((ListViewItem)a).SubItems.Count ? ((ListViewItem)a).SubItems[column].Text : "";
+                string right = column < ((ListViewItem)b).SubItems.Count ? ((ListViewItem)b).SubItems[column].Text : "";
                 int result;
                 if (numeric) {
                     long l, r;

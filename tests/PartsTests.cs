@@ -60,14 +60,14 @@ namespace TrayProcessSniper.Tests {
         }
 
         [Fact]
-        public void ANumericColumnSortsByValue() {
+        public void ANumericColumnSortsByValueAndAShortRowAsEmpty() {
             using (var sniper = new Sniper())
             using (var form = new Form()) {
                 var list = new SortableList("test", new Settings(sniper.FilePath("none.ini")), new[] { "Program", "Count" }, new[] { false, true }, new bool[2], 1, true);
                 form.Controls.Add(list.View);
                 form.Show();
-                list.Fill(new[] { new[] { "a", "9" }, new[] { "b", "100" }, new[] { "c", "10" }, new[] { "d", "x" } });
-                Assert.Equal(new[] { "b", "c", "a", "d" }, list.View.Items.Cast<ListViewItem>().Select(item => item.Text));
+                list.Fill(new[] { new[] { "a", "9" }, new[] { "b", "100" }, new[] { "c", "10" }, new[] { "d", "x" }, new[] { "e" } });
+                Assert.Equal(new[] { "b", "c", "a", "e", "d" }, list.View.Items.Cast<ListViewItem>().Select(item => item.Text));
             }
         }
 
