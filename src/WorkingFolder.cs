@@ -15,9 +15,11 @@ namespace TrayProcessSniper {
 
         public static void Setup(string given) {
             IsDefault = (given == "");
-            // A relative path is resolved against the current directory at startup.
-            Path = IsDefault ? App.ExeFolder : System.IO.Path.GetFullPath(given);
+            Path = IsDefault ? App.ExeFolder : given;
             try {
+                // A relative path is resolved against the current directory at startup; a path of
+                // an invalid form fails here like any other unusable folder.
+                Path = System.IO.Path.GetFullPath(Path);
                 // the folder and its subfolder are opened now, so a bad path fails at startup with an error message rather than
                 // the first time a setting is changed
                 Directory.CreateDirectory(Path);
