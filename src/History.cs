@@ -132,7 +132,12 @@ internal class History {
 							daily [parts [0] + "|" + parts [1]] = count;
 					}
 				}
-			} catch (Exception) { }
+			} catch (Exception e) {
+				// Saving is switched off, so history.json isn't written with part of the old files and
+				// the next start brings them in again.
+				CanSave = false;
+				Warning = "⚠ Couldn't bring in the old logs.txt and stats.txt (" + e.Message + "). History won't be saved this session.";
+			}
 		}
 		Save ();
 	}
