@@ -237,11 +237,14 @@ internal class History {
 		if (!CanSave) return null;
 		try {
 			string json;
-			// changed is cleared under the same lock as the snapshot, so an Add after it marks the
-			// history changed again and the next save picks it up.
-			lock (sync) { json = ToJson (); changed = false; }
-			// Only one thread at a time actually writes the file.
-			lock (saveSync) WorkingFolder.WriteAtomic (path, json);
+			// Only one thread at a time takes the snapshot and writes it, so an older snapshot is never
+			// written after a newer one.
+			lock (saveSync) {
+				// changed is cleared under the same lock as the snapshot, so an Add after it marks the
+				// history changed again and the next save picks it up.
+				lock (sync) { json = ToJson (); changed = false; }
+				WorkingFolder.WriteAtomic (path, json);
+			}
 			return null;
 		} catch (Exception e) {
 			// A failed write leaves changed set, so SaveIfChanged tries again later.
