@@ -758,6 +758,8 @@ namespace TrayProcessSniper
         // A save error is shown at most once per run, not on every failed save.
         if (error == null || saveErrorShown) return;
         saveErrorShown = true;
+        // A warning balloon must not offer to allow the program ended last when clicked.
+        lastEndedProgram = null;
         trayIcon.ShowBalloonTip(5000, "Process Sniper", error, ToolTipIcon.Warning);
       });
     }
