@@ -186,8 +186,10 @@ namespace TrayProcessSniper.Tests {
             using (var sniper = new Sniper()) {
                 File.WriteAllText(sniper.FilePath("blacklist.txt"), name + "\r\n");
                 var icon = sniper.Start().Icon;
+                var monitor = Sniper.Field<System.Threading.Thread>(sniper.Context, "monitorThread");
                 sniper.Exit();
                 Assert.False(icon.Visible);
+                Assert.True(monitor.Join(5000));
                 var target = sniper.Run(name);
                 Sniper.Pump(600);
                 Assert.True(Sniper.Running(target.Id));
