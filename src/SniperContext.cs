@@ -28,11 +28,6 @@ namespace TrayProcessSniper
     /// </summary>
     const int QuietSeconds = 10;
     const string DateFormat = "yyyy-MM-dd HH:mm:ss";
-    const string DefaultBlacklist =
-      "# Process Sniper blacklist: one program per line.\r\n" +
-      "# A name (calc or calc.exe), a full path (C:\\Temp\\updater.exe), or either with * and ? wildcards.\r\n" +
-      "# A comment starts with # or // at the start of a line or after a space.\r\n" +
-      "calc\r\n";
 
     NotifyIcon trayIcon;
     Icon activeIcon;
@@ -246,7 +241,7 @@ namespace TrayProcessSniper
         // A starter file is written only where the folder can be saved to; otherwise reading the
         // missing file fails and null is returned.
         if (!File.Exists(BlacklistPath) && WorkingFolder.CanSave)
-          File.WriteAllText(BlacklistPath, DefaultBlacklist);
+          File.WriteAllText(BlacklistPath, Blacklist.DefaultText);
         return Blacklist.Parse(File.ReadAllLines(BlacklistPath));
       } catch (Exception) {
         return null;
@@ -910,7 +905,7 @@ namespace TrayProcessSniper
       Background.Run<string>(() => {
         try {
           string text = File.Exists(BlacklistPath) ?
-            File.ReadAllText(BlacklistPath) : DefaultBlacklist;
+            File.ReadAllText(BlacklistPath) : Blacklist.DefaultText;
           WorkingFolder.WriteAtomic(BlacklistPath, Blacklist.AddRule(text, rule));
         } catch (Exception ex) {
           return "⚠ Couldn't add " + rule + " to " + BlacklistPath + ":\n" + ex.Message;
@@ -958,9 +953,8 @@ namespace TrayProcessSniper
 
     static string StartupCommand() {
       try {
-        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
-            "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", false)) {
-          return key == null ? null : key.GetValue("TrayProcessSniper") as string;
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(App.RunKeyPath, false)) {
+          return key == null ? null : key.GetValue(App.RunValueName) as string;
         }
       } catch (Exception) {
         return null;
@@ -969,12 +963,11 @@ namespace TrayProcessSniper
 
     void ToggleStartup(object sender, EventArgs e) {
       try {
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
-            "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run")) {
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(App.RunKeyPath)) {
           // Checked shows the state before this click and is flipped only after the registry
           // change succeeds.
-          if (startupMenuItem.Checked) key.DeleteValue("TrayProcessSniper", false);
-          else key.SetValue("TrayProcessSniper", StartupCommandLine());
+          if (startupMenuItem.Checked) key.DeleteValue(App.RunValueName, false);
+          else key.SetValue(App.RunValueName, StartupCommandLine());
         }
         startupMenuItem.Checked = !startupMenuItem.Checked;
       } catch (Exception ex) {
