@@ -89,7 +89,7 @@ namespace TrayProcessSniper
             text.Controls.Add(version);
             text.Controls.Add(new Label { Text = "Free software from calvivia.com", AutoSize = true, Margin = new Padding(0, 0, 0, Px(6)) });
             text.Controls.Add(Link("This app's page", Branding.PageUrl, Px(2)));
-            text.Controls.Add(Link("More free apps", "https://calvivia.com/technology/software-worth-using/ai-created/", 0));
+            text.Controls.Add(Link("More free apps", Branding.HubUrl, 0));
             var close = new Button
             {
                 Text = "Close",
