@@ -19,7 +19,7 @@ namespace TrayProcessSniper {
       using (var graphics = CreateGraphics()) {
         // At 144 DPI the scale is 144 / 96 * 4 = 6, so 1.5. At 108 DPI it is 4.5, which Math.Round
         // takes to the even 4, so 1. Anything under 96 DPI stays at 1.
-        scale = Math.Max(1f, (float)Math.Round((double)(graphics.DpiX / 96f * 4f)) / 4f);
+        scale = Math.Max(1f, (float)Math.Round(graphics.DpiX / 96f * 4f) / 4f);
       }
       Text = App.WindowTitle("Process Sniper: " + title, App.IsAdministrator);
       Font = SystemFonts.MessageBoxFont;
@@ -37,7 +37,7 @@ namespace TrayProcessSniper {
 
     protected int Px(int value) {
       // For example, Px(40) at a scale of 1.25 is 50.
-      return (int)Math.Round((double)(value * scale));
+      return (int)Math.Round(value * scale);
     }
 
     protected float DisplayScale {

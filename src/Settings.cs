@@ -182,8 +182,7 @@ namespace TrayProcessSniper {
             // An existing settings file is never overwritten, and nothing is written when the
             // folder can't be saved to.
             if (!WorkingFolder.CanSave || File.Exists(path)) return;
-            var text = DefaultText;
-            var lines = text.Split(new[] { "\r\n" }, StringSplitOptions.None).ToList();
+            var lines = DefaultText.Split(new[] { "\r\n" }, StringSplitOptions.None).ToList();
             var oldPath = WorkingFolder.File("config.txt");
             if (File.Exists(oldPath)) {
                 // the old file's name for each setting, and the section and key it has now
