@@ -165,11 +165,11 @@ namespace TrayProcessSniper {
         // Short of room: either wider than the column allows for, or reaching past the
         // edge of the part of the panel left to be seen
         public static bool IsCutOff(int textWidth, int fontHeight, int cellLeft, int columnWidth, int visibleRight) {
-            // Despite the name, the margin is three quarters of a font height. With height 16 the
-            // margin is 12, so text 90 wide in a 100-wide column counts as cut off (102 > 100).
-            int quarter = fontHeight * 3 / 4;
-            if (textWidth + quarter > columnWidth) return true;
-            return cellLeft + textWidth + quarter > visibleRight;
+            // The margin is three quarters of a font height. With height 16 the margin is 12, so
+            // text 90 wide in a 100-wide column counts as cut off (102 > 100).
+            int margin = fontHeight * 3 / 4;
+            if (textWidth + margin > columnWidth) return true;
+            return cellLeft + textWidth + margin > visibleRight;
         }
 
         // Replaces the rows and sorts them; the columns are fitted once
@@ -211,13 +211,13 @@ namespace TrayProcessSniper {
             int roomToBeUsed = View.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
             int over = widths.Sum() - roomToBeUsed;
             if (over > 0) {
-                int middle = -1;
+                int widest = -1;
                 for (int column = 0; column < widths.Length; column++)
-                    if (userWidths[column] == null && (middle < 0 || widths[column] > widths[middle])) middle = column;
+                    if (userWidths[column] == null && (widest < 0 || widths[column] > widths[widest])) widest = column;
                 // Columns 100, 300 (unmoved) and 150 with 400 of room overflow by 150, so the 300
                 // drops to 150. It never goes below four font heights, and when every column was
                 // moved nothing shrinks.
-                if (middle >= 0) widths[middle] = Math.Max(View.Font.Height * 4, widths[middle] - over);
+                if (widest >= 0) widths[widest] = Math.Max(View.Font.Height * 4, widths[widest] - over);
             }
             View.BeginUpdate();
             for (int column = 0; column < widths.Length; column++)
