@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -19,8 +20,8 @@ namespace TrayProcessSniper
         /// Logo PNGs keyed by display scale. The constructor picks the largest key not above the
         /// current scale.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<float, string> LogoPngs =
-            new System.Collections.Generic.Dictionary<float, string> {
+        private static readonly Dictionary<float, string> LogoPngs =
+            new Dictionary<float, string> {
                 { 1.0f,
                   "iVBORw0KGgoAAAANSUhEUgAAACcAAAA4CAMAAABJ/RFJAAAAM1BMVEVAfMpAfMpAfMpAfMpAfMpAfMpAfMpAfMoAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAQJYbFAAAAEXRSTlMA/q7WK49pSgAAAAAAAAAAAPNq5yIAAAE4SURBVHja7ZXLosMgCESVAfn/P769TYyAkGbRZVmZ5ARxeNiaNxVC7x0k2kpj+WemQTjHpEejhFT0xMZnZ6dLj1HvT0CLAQTk4NoU4widx0JlYiMNex3slJIrGWY08I+0aUV2Gy2x1mAcwjkPmTx98HLnYmNmp4TYlZfpOBRfMWFzRzYQnGvdDqFO3/Onue1IkgPLUbVt4LCJ4v3N5a4x22Rf4Se5EPOO5i+7ei8nrwIkl9OW+DMdySv1kWNc9fZeTzXCeY+SJX13s618px/DdMnqEFPzw0viTM0nhNxG7KoXrUD1qs6TMBUThmNLmglCmjQVx26Gpr2CyEkxqhA4Krq0g+85dRHVnBlEcsvZwaZ3XDp26dmwzzkT4z23XwxU3UfykAvFUnP+irvj7O4fuPHjvsPZfvsDrdoHHNV30+YAAAAASUVORK5CYII=" },
                 { 1.5f,

@@ -26,13 +26,13 @@ namespace TrayProcessSniper {
 
         public const int CellTipDelayMs = 500;
 
-        private readonly ToolTip cellTip = new System.Windows.Forms.ToolTip { ShowAlways = true };
-        private readonly Timer cellTimer = new System.Windows.Forms.Timer { Interval = CellTipDelayMs };
+        private readonly ToolTip cellTip = new ToolTip { ShowAlways = true };
+        private readonly Timer cellTimer = new Timer { Interval = CellTipDelayMs };
         // The cell the mouse is over, as (column, item index), and the one still in the
         // shadow of a click or a key press. A cell stays silent until the mouse leaves
         // it or touches another one.
-        private Point cell = new System.Drawing.Point(-1, -1);
-        private Point quietCell = new System.Drawing.Point(-1, -1);
+        private Point cell = new Point(-1, -1);
+        private Point quietCell = new Point(-1, -1);
         // The hover text is up now
         private bool tipShown;
 
@@ -44,11 +44,11 @@ namespace TrayProcessSniper {
             this.numeric = numeric;
             this.data = data;
             View = new HeaderWatchingListView {
-                Dock = System.Windows.Forms.DockStyle.Fill,
+                Dock = DockStyle.Fill,
                 View = System.Windows.Forms.View.Details,
                 FullRowSelect = true,
                 HideSelection = false,
-                BorderStyle = System.Windows.Forms.BorderStyle.None
+                BorderStyle = BorderStyle.None
             };
             foreach (string heading in headings) View.Columns.Add(heading);
             userWidths = new int?[headings.Length];
@@ -101,12 +101,12 @@ namespace TrayProcessSniper {
                 HideCellTip();
                 cell = over;
                 // Leaving the silenced cell lifts its silence for good.
-                if (over != quietCell) quietCell = new System.Drawing.Point(-1, -1);
+                if (over != quietCell) quietCell = new Point(-1, -1);
                 if (over.X >= 0) cellTimer.Start();
             };
             View.MouseLeave += (sender, e) => {
                 HideCellTip();
-                cell = new System.Drawing.Point(-1, -1);
+                cell = new Point(-1, -1);
             };
             // Clicking on, or scrolling over, a cell means its answer is no longer the
             // point, so it stays silent until the mouse moves to another cell
@@ -177,7 +177,7 @@ namespace TrayProcessSniper {
             View.BeginUpdate();
             View.Items.Clear();
             // Sub-items keep their own font only when the item's style is not used for them
-            bool dataShown = System.Linq.Enumerable.Any(data, d => d);
+            bool dataShown = data.Any(d => d);
             foreach (var row in rows) {
                 // Sub-item fonts are ignored while the item's style is used for them, so that is
                 // turned off only when some column shows data.
@@ -240,8 +240,8 @@ namespace TrayProcessSniper {
         }
 
         // A text's width, with '&' taken literally
-        private static int Measure(string text, System.Drawing.Font font) {
-            return TextRenderer.MeasureText(text, font, System.Drawing.Size.Empty, TextFormatFlags.NoPrefix).Width;
+        private static int Measure(string text, Font font) {
+            return TextRenderer.MeasureText(text, font, Size.Empty, TextFormatFlags.NoPrefix).Width;
         }
 
         public void SaveLayout() {
@@ -292,7 +292,7 @@ namespace TrayProcessSniper {
             public event Action<int> DividerDragged;
             public event Action<int> DividerDoubleClicked;
 
-            protected override void WndProc(ref System.Windows.Forms.Message m) {
+            protected override void WndProc(ref Message m) {
                 // The list view handles the notification first, so the column has its own reaction
                 // before ours is queued.
                 base.WndProc(ref m);
